@@ -10,11 +10,16 @@ namespace ZLibNet
     public sealed class ReusableZlibInflater : IDisposable
     {
         /// <summary>
-        /// This stays a field and is always passed by ref, so every native call works on the same
-        /// state.
+        /// The state lives in a pinned one-element array and is always passed by ref, so the GC never
+        /// moves it and every native call finds it at the address that inflateInit2_ recorded.
         /// </summary>
-        private z_stream stream;
+        private readonly z_stream[] pinnedStream = GC.AllocateArray<z_stream>(1, pinned: true);
         private bool initialized;
+
+        private ref z_stream stream
+        {
+            get { return ref this.pinnedStream[0]; }
+        }
 
         /// <summary>
         /// Initializes a new instance.
