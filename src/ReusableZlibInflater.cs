@@ -144,36 +144,29 @@ namespace ZLibNet
 
     internal static class CoreZLib
     {
-        [DllImport("zlibcore32.dll", EntryPoint = "inflateInit2_", ExactSpelling = true, CharSet = CharSet.Ansi)]
+        [DllImport("libz.so.1", EntryPoint = "inflateInit2_", ExactSpelling = true, CharSet = CharSet.Ansi)]
         static extern int inflateInit2_32(ref z_stream strm, int windowBits, string version, int stream_size);
 
-        [DllImport("zlibcore64.dll", EntryPoint = "inflateInit2_", ExactSpelling = true, CharSet = CharSet.Ansi)]
+        [DllImport("libz.so.1", EntryPoint = "inflateInit2_", ExactSpelling = true, CharSet = CharSet.Ansi)]
         static extern int inflateInit2_64(ref z_stream strm, int windowBits, string version, int stream_size);
 
-        [DllImport("zlibcore32.dll", EntryPoint = "inflate", ExactSpelling = true)]
+        [DllImport("libz.so.1", EntryPoint = "inflate", ExactSpelling = true)]
         static extern int inflate_32(ref z_stream strm, ZLibFlush flush);
 
-        [DllImport("zlibcore64.dll", EntryPoint = "inflate", ExactSpelling = true)]
+        [DllImport("libz.so.1", EntryPoint = "inflate", ExactSpelling = true)]
         static extern int inflate_64(ref z_stream strm, ZLibFlush flush);
 
-        [DllImport("zlibcore32.dll", EntryPoint = "inflateEnd", ExactSpelling = true)]
+        [DllImport("libz.so.1", EntryPoint = "inflateEnd", ExactSpelling = true)]
         static extern int inflateEnd_32(ref z_stream strm);
 
-        [DllImport("zlibcore64.dll", EntryPoint = "inflateEnd", ExactSpelling = true)]
+        [DllImport("libz.so.1", EntryPoint = "inflateEnd", ExactSpelling = true)]
         static extern int inflateEnd_64(ref z_stream strm);
 
-        [DllImport("zlibcore32.dll", EntryPoint = "inflateReset", ExactSpelling = true)]
+        [DllImport("libz.so.1", EntryPoint = "inflateReset", ExactSpelling = true)]
         static extern int inflateReset_32(ref z_stream strm);
 
-        [DllImport("zlibcore64.dll", EntryPoint = "inflateReset", ExactSpelling = true)]
+        [DllImport("libz.so.1", EntryPoint = "inflateReset", ExactSpelling = true)]
         static extern int inflateReset_64(ref z_stream strm);
-
-        static CoreZLib()
-        {
-            // A static constructor runs before the first member of this class is used, so LoadCore
-            // always comes before any native call.
-            DllLoader.LoadCore();
-        }
 
         internal static int inflateInit(ref z_stream strm, ZLibOpenType windowBits)
         {
